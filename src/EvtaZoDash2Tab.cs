@@ -1275,7 +1275,8 @@ namespace NinjaTrader.Gui.NinjaScript.EvtaZo
         }
 
         /// <summary>
-        /// The energy monitor is rebuilt for the new instrument; its slots are not set again here.
+        /// The energy monitor is stopped here; the next UI tick rebuilds it for the new instrument
+        /// with the four energy slots.
         /// </summary>
         private void OnInstrumentChanged(object sender, EventArgs e)
         {
@@ -1288,11 +1289,6 @@ namespace NinjaTrader.Gui.NinjaScript.EvtaZo
             {
                 energyMonitor.Stop();
                 energyMonitor = null;
-            }
-            if (Instrument != null)
-            {
-                energyMonitor = new ExtremeEnergyMonitorME();
-                energyMonitor.Start(Instrument);
             }
         }
 
