@@ -84,8 +84,8 @@ namespace NinjaTrader.Gui.NinjaScript.EvtaZo
 
     public class EvtaZoDash2Window : NinjaTrader.Gui.Tools.NTWindow, NinjaTrader.Gui.Tools.IWorkspacePersistence
     {
-        private static string WSName = "";
-        private static XElement WSElement = null;
+        private string WSName = "";
+        private XElement WSElement = null;
 
         public EvtaZoDash2Window()
         {
@@ -254,6 +254,7 @@ namespace NinjaTrader.Gui.NinjaScript.EvtaZo
             if (barsRequest != null)
             {
                 barsRequest.Update -= OnBarsUpdate;
+                barsRequest.Dispose();
                 barsRequest = null;
             }
             bars = null;
@@ -504,9 +505,9 @@ namespace NinjaTrader.Gui.NinjaScript.EvtaZo
                     AF = Math.Min(AF + AFStep, AFLimit);
                 }
                 ParabolicSARValue += AF * (EP - ParabolicSARValue);
-                double prevLow = bars.Count >= 2 ? bars.GetLow(bars.Count - 2) : low;
-                if (ParabolicSARValue > Math.Min(low, prevLow))
-                    ParabolicSARValue = Math.Min(low, prevLow);
+                double prevLow = bars.Count >= 4 ? Math.Min(bars.GetLow(bars.Count - 3), bars.GetLow(bars.Count - 4)) : low;
+                if (ParabolicSARValue > prevLow)
+                    ParabolicSARValue = prevLow;
             }
             else
             {
@@ -516,9 +517,9 @@ namespace NinjaTrader.Gui.NinjaScript.EvtaZo
                     AF = Math.Min(AF + AFStep, AFLimit);
                 }
                 ParabolicSARValue += AF * (EP - ParabolicSARValue);
-                double prevHigh = bars.Count >= 2 ? bars.GetHigh(bars.Count - 2) : high;
-                if (ParabolicSARValue < Math.Max(high, prevHigh))
-                    ParabolicSARValue = Math.Max(high, prevHigh);
+                double prevHigh = bars.Count >= 4 ? Math.Max(bars.GetHigh(bars.Count - 3), bars.GetHigh(bars.Count - 4)) : high;
+                if (ParabolicSARValue < prevHigh)
+                    ParabolicSARValue = prevHigh;
             }
         }
 
@@ -576,6 +577,7 @@ namespace NinjaTrader.Gui.NinjaScript.EvtaZo
             isRunning = false;
             for (int i = 0; i < 4; i++)
             {
+                barsRequests[i]?.Dispose();
                 barsRequests[i] = null;
                 barsData[i] = null;
                 States[i] = 0;
@@ -587,6 +589,7 @@ namespace NinjaTrader.Gui.NinjaScript.EvtaZo
             if (slot < 0 || slot > 3 || Instrument == null || !isRunning) return;
 
             // Clear previous
+            barsRequests[slot]?.Dispose();
             barsRequests[slot] = null;
             barsData[slot] = null;
             States[slot] = 0;

@@ -382,9 +382,9 @@ namespace NinjaTrader.Gui.NinjaScript.EvtaZo
                             }
                             catch (Exception ex) { Print("  ⚠ PnL Snapshot warning: " + ex.Message); }
 
-                            // Baseline is the session realized figure plus floating PnL on all
-                            // open positions of the account.
-                            StartingPnL = SessionRealizedPnL + floatingPnL;
+                            // Baseline is the account's realized figure plus floating PnL on all
+                            // open positions of the account, as the total that target and limit use.
+                            StartingPnL = lastLeadAccount.Get(AccountItem.RealizedProfitLoss, Currency.UsDollar) + floatingPnL;
                             EnginesEverStarted = true;
                             PnLFrozen = false;
                             Print($"  PnL SNAPSHOT: {StartingPnL:C} (Target/Limit count from here)");
@@ -621,7 +621,7 @@ namespace NinjaTrader.Gui.NinjaScript.EvtaZo
 
         /// <summary>
         /// Refreshes unrealized, total and position text, and checks target and limit against the
-        /// account-wide total.
+        /// account-wide total's change since the PnL snapshot.
         /// </summary>
         private void UpdatePnLDisplay()
         {
@@ -775,24 +775,24 @@ namespace NinjaTrader.Gui.NinjaScript.EvtaZo
                 // Target/Limit: uzamknutý, už se netestují
                 if (!TargetHit && !LimitHit && Engines.Count > 0 && EnginesEverStarted)
                 {
-                    // Zero disables the target; the comparison uses the total as is, not measured
-                    // from StartingPnL.
-                    if (ActiveTargetValue != 0 && totalPnL >= ActiveTargetValue)
+                    // Zero disables the target; the comparison uses the total measured from
+                    // StartingPnL.
+                    if (ActiveTargetValue != 0 && totalPnL - StartingPnL >= ActiveTargetValue)
                     {
                         TargetHit = true;
                         Print("═══════════════════════════════════");
-                        Print($"🎯 TARGET HIT! Total PnL: {totalPnL:C} >= Target: {ActiveTargetValue:C}");
+                        Print($"🎯 TARGET HIT! PnL since start: {totalPnL - StartingPnL:C} >= Target: {ActiveTargetValue:C}");
                         Print("═══════════════════════════════════");
                         ProcessFlattenAll();
                     }
                     
-                    // Zero disables the limit; limits are expected as negative totals, so a hit
-                    // means the total fell to or below it.
-                    if (ActiveLimitValue != 0 && totalPnL <= ActiveLimitValue)
+                    // Zero disables the limit; limits are expected as negative values, so a hit
+                    // means the total measured from StartingPnL fell to or below it.
+                    if (ActiveLimitValue != 0 && totalPnL - StartingPnL <= ActiveLimitValue)
                     {
                         LimitHit = true;
                         Print("═══════════════════════════════════");
-                        Print($"🛑 LIMIT HIT! Total PnL: {totalPnL:C} <= Limit: {ActiveLimitValue:C}");
+                        Print($"🛑 LIMIT HIT! PnL since start: {totalPnL - StartingPnL:C} <= Limit: {ActiveLimitValue:C}");
                         Print("═══════════════════════════════════");
                         ProcessFlattenAll();
                     }
@@ -1325,8 +1325,11 @@ namespace NinjaTrader.Gui.NinjaScript.EvtaZo
                         int fillQty = e.Execution.Quantity;
                         // Only fills of recorded orders change DashboardOwnQty, by the fill
                         // quantity signed by its side.
-                        if (e.Execution.MarketPosition == MarketPosition.Long)       DashboardOwnQty += fillQty;
-                        else if (e.Execution.MarketPosition == MarketPosition.Short) DashboardOwnQty -= fillQty;
+                        lock (Locker)
+                        {
+                            if (e.Execution.MarketPosition == MarketPosition.Long)       DashboardOwnQty += fillQty;
+                            else if (e.Execution.MarketPosition == MarketPosition.Short) DashboardOwnQty -= fillQty;
+                        }
                         Print($"[OWN-FILL] {e.Execution.MarketPosition} {fillQty} -> DashboardOwnQty={DashboardOwnQty}");
                     }
                 }

@@ -74,6 +74,24 @@ namespace EvtaZoDashboard.Tests
             Assert.DoesNotContain(feed.Log, l => l.Contains("Net Crossover"));
         }
 
+        // Ten more rising bars pull the SAR up behind the trend; bar 30 drops to 126.25, below the
+        // SAR (126.66) less a tick, while Net stays positive and the stop lies far below.
+        [Theory]
+        [InlineData(false, "◄ EXIT LONG (PSAR) @ Close=126.25 <= PSARStop=126.41")]
+        [InlineData(true, "▲ EXIT SHORT (PSAR) @ Close=73.75 >= PSARStop=73.59")]
+        public void ExitsWhenTheCloseCrossesTheParabolicSar(bool mirrored, string exit)
+        {
+            var feed = new BarFeed(mirrored);
+            feed.Trend(20, 1);
+            feed.Engine(!mirrored);
+            feed.Trend(10, 1);
+
+            feed.Bar(130, 130, 126.25, 126.25);
+            feed.Trend(1, 0);
+
+            Assert.Contains(feed.Log, l => l.EndsWith(exit));
+        }
+
         [Theory]
         [InlineData(930, 1600, 10, true)]
         [InlineData(930, 1600, 8, false)]

@@ -42,9 +42,10 @@ namespace NinjaTrader.Data
         public double GetClose(int index) => prices[index][3];
     }
 
-    public class BarsRequest
+    public class BarsRequest : IDisposable
     {
         private readonly Instrument instrument;
+        private Action barAdded;
 
         public BarsRequest(Instrument instrument, int barsBack)
         {
@@ -59,8 +60,15 @@ namespace NinjaTrader.Data
         public void Request(Action<BarsRequest, ErrorCode, string> callback)
         {
             Bars = instrument.Bars;
-            instrument.BarAdded += () => Update?.Invoke(this, new BarsUpdateEventArgs());
+            barAdded = () => Update?.Invoke(this, new BarsUpdateEventArgs());
+            instrument.BarAdded += barAdded;
             callback(this, ErrorCode.NoError, "");
+        }
+
+        // Ends the live subscription: later bars no longer raise Update.
+        public void Dispose()
+        {
+            instrument.BarAdded -= barAdded;
         }
     }
 }
