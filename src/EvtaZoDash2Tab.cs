@@ -775,24 +775,25 @@ namespace NinjaTrader.Gui.NinjaScript.EvtaZo
                 // Target/Limit: uzamknutý, už se netestují
                 if (!TargetHit && !LimitHit && Engines.Count > 0 && EnginesEverStarted)
                 {
+                    double runPnL = totalPnL - StartingPnL;
                     // Zero disables the target; the comparison uses the total measured from
                     // StartingPnL.
-                    if (ActiveTargetValue != 0 && totalPnL - StartingPnL >= ActiveTargetValue)
+                    if (ActiveTargetValue != 0 && runPnL >= ActiveTargetValue)
                     {
                         TargetHit = true;
                         Print("═══════════════════════════════════");
-                        Print($"🎯 TARGET HIT! PnL since start: {totalPnL - StartingPnL:C} >= Target: {ActiveTargetValue:C}");
+                        Print($"🎯 TARGET HIT! PnL since start: {runPnL:C} >= Target: {ActiveTargetValue:C}");
                         Print("═══════════════════════════════════");
                         ProcessFlattenAll();
                     }
                     
                     // Zero disables the limit; limits are expected as negative values, so a hit
                     // means the total measured from StartingPnL fell to or below it.
-                    if (ActiveLimitValue != 0 && totalPnL - StartingPnL <= ActiveLimitValue)
+                    if (ActiveLimitValue != 0 && runPnL <= ActiveLimitValue)
                     {
                         LimitHit = true;
                         Print("═══════════════════════════════════");
-                        Print($"🛑 LIMIT HIT! PnL since start: {totalPnL - StartingPnL:C} <= Limit: {ActiveLimitValue:C}");
+                        Print($"🛑 LIMIT HIT! PnL since start: {runPnL:C} <= Limit: {ActiveLimitValue:C}");
                         Print("═══════════════════════════════════");
                         ProcessFlattenAll();
                     }
