@@ -198,7 +198,7 @@ namespace NinjaTrader.Gui.NinjaScript.EvtaZo
                 double val = double.Parse(textBoxTarget.Text);
                 ActiveTargetValue = val;
                 TargetHit = false;
-                // OPRAVA: Grey when OFF
+                // Grey when OFF
                 textBoxTarget.Background = val != 0 ? Brushes.Green : new SolidColorBrush(Color.FromRgb(80, 80, 80));
                 Print($"✓ TARGET SET: {ActiveTargetValue:C}");
             }
@@ -212,7 +212,7 @@ namespace NinjaTrader.Gui.NinjaScript.EvtaZo
                 double val = double.Parse(textBoxLimit.Text);
                 ActiveLimitValue = val;
                 LimitHit = false;
-                // OPRAVA: Grey when OFF
+                // Grey when OFF
                 textBoxLimit.Background = val != 0 ? Brushes.DarkRed : new SolidColorBrush(Color.FromRgb(80, 80, 80));
                 Print($"✓ LIMIT SET: {ActiveLimitValue:C}");
             }
@@ -644,7 +644,7 @@ namespace NinjaTrader.Gui.NinjaScript.EvtaZo
                     Print("═══ NEW DAY: PnL RESET ═══"); 
                 }
 
-                // FIX v1.7: Unrealized JEN pro Instrument
+                // Unrealized JEN pro Instrument
                 double unrealized = 0;
                 if (Instrument != null)
                 {
@@ -924,7 +924,7 @@ namespace NinjaTrader.Gui.NinjaScript.EvtaZo
                         lastLeadAccount.Flatten(new Instrument[] { Instrument });
                         Print("  ✓ All engines stopped and positions flattened");
                         
-                        // OPRAVA: Safety flatten after 1 second
+                        // Safety flatten after 1 second
                         Task.Delay(1000).ContinueWith(t => {
                             Dispatcher.InvokeAsync(() => {
                                 try {
