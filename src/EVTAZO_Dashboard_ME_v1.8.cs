@@ -602,25 +602,24 @@ namespace NinjaTrader.Gui.NinjaScript.EvtaZo
             };
             req.TradingHours = Instrument.MasterInstrument.TradingHours;
 
-            int idx = slot;
             req.Update += (sender, e) =>
             {
                 if (!isRunning) return;
-                var bars = barsData[idx];
+                var bars = barsData[slot];
                 if (bars == null || bars.Count < 20) return;
                 int latestIdx = bars.Count - 1;
-                States[idx] = CalculateState(bars, latestIdx);
+                States[slot] = CalculateState(bars, latestIdx);
             };
 
             barsRequests[slot] = req;
             req.Request((barsReq, errorCode, errorMessage) =>
             {
                 if (errorCode != NinjaTrader.Cbi.ErrorCode.NoError) return;
-                barsData[idx] = barsReq.Bars;
-                if (barsData[idx] != null && barsData[idx].Count >= 20)
+                barsData[slot] = barsReq.Bars;
+                if (barsData[slot] != null && barsData[slot].Count >= 20)
                 {
-                    int latestIdx = barsData[idx].Count - 1;
-                    States[idx] = CalculateState(barsData[idx], latestIdx);
+                    int latestIdx = barsData[slot].Count - 1;
+                    States[slot] = CalculateState(barsData[slot], latestIdx);
                 }
             });
         }
