@@ -557,14 +557,14 @@ namespace NinjaTrader.Gui.NinjaScript.EvtaZo
                     else if (engine.CurrentPosition == MarketPosition.Short) engineQty -= engine.Qty;
                 }
 
-                int dashOwnQty = 0;
+                int accountPositionQty = 0;
                 try
                 {
                     Position pos = lastLeadAccount.GetPosition(Instrument.Id);
                     if (pos != null)
                     {
-                        if (pos.MarketPosition == MarketPosition.Long) dashOwnQty = pos.Quantity;
-                        else if (pos.MarketPosition == MarketPosition.Short) dashOwnQty = -pos.Quantity;
+                        if (pos.MarketPosition == MarketPosition.Long) accountPositionQty = pos.Quantity;
+                        else if (pos.MarketPosition == MarketPosition.Short) accountPositionQty = -pos.Quantity;
                     }
                 }
                 catch { }
@@ -575,14 +575,14 @@ namespace NinjaTrader.Gui.NinjaScript.EvtaZo
                 // want +3, own fills +1, account already +2: engNeed 2, accNeed 1, so only 1 is
                 // bought.
                 int engNeed   = engineQty - DashboardOwnQty;
-                int accNeed   = engineQty - dashOwnQty;
-                int accountQty = engNeed;
+                int accNeed   = engineQty - accountPositionQty;
+                int orderQty  = engNeed;
                 // When accNeed points the other way or is zero, the clip yields zero and no order
                 // is sent, so a position opened outside the dashboard is not traded against.
-                if (accountQty > 0) accountQty = Math.Min(accountQty, Math.Max(0, accNeed));
-                else if (accountQty < 0) accountQty = Math.Max(accountQty, Math.Min(0, accNeed));
+                if (orderQty > 0) orderQty = Math.Min(orderQty, Math.Max(0, accNeed));
+                else if (orderQty < 0) orderQty = Math.Max(orderQty, Math.Min(0, accNeed));
 
-                if (accountQty == 0) return;
+                if (orderQty == 0) return;
 
                 DateTime now = DateTime.Now;
                 // Rate guard: the window restarts after 3 seconds idle from its start; a sixth
@@ -598,8 +598,8 @@ namespace NinjaTrader.Gui.NinjaScript.EvtaZo
                     Engines.Clear();
                     return;
                 }
-                if (accountQty > 0) SubmitMarketOrder(OrderAction.Buy, accountQty, "AutoSync");
-                else               SubmitMarketOrder(OrderAction.SellShort, Math.Abs(accountQty), "AutoSync");
+                if (orderQty > 0) SubmitMarketOrder(OrderAction.Buy, orderQty, "AutoSync");
+                else             SubmitMarketOrder(OrderAction.SellShort, Math.Abs(orderQty), "AutoSync");
             }
         }
 
