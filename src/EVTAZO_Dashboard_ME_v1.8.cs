@@ -228,10 +228,10 @@ namespace NinjaTrader.Gui.NinjaScript.EvtaZo
                     
                     if (IsTradingTime())
                     {
-                        double net3 = CalculateNet(bars.Count - 2);
+                        double netCurrent = CalculateNet(bars.Count - 2);
                         double prevNet = CalculateNet(bars.Count - 3);
-                        Logger($"[{Name}] INITIAL CHECK: Net={net3:F4}, PrevNet={prevNet:F4}");
-                        TryEnter(net3, "IMMEDIATE");
+                        Logger($"[{Name}] INITIAL CHECK: Net={netCurrent:F4}, PrevNet={prevNet:F4}");
+                        TryEnter(netCurrent, "IMMEDIATE");
                     }
                     else
                     {
@@ -269,12 +269,12 @@ namespace NinjaTrader.Gui.NinjaScript.EvtaZo
             
             try
             {
-                int currentBarClose = bars.Count;
+                int barCount = bars.Count;
 
-                if (currentBarClose <= LastProcessedBarCount)
+                if (barCount <= LastProcessedBarCount)
                     return;
 
-                LastProcessedBarCount = currentBarClose;
+                LastProcessedBarCount = barCount;
 
                 if (!IsTradingTime())
                 {
@@ -282,7 +282,7 @@ namespace NinjaTrader.Gui.NinjaScript.EvtaZo
                     return;
                 }
 
-                int idxCurrent = currentBarClose - 2;
+                int idxCurrent = barCount - 2;
                 double netCurrent = CalculateNet(idxCurrent);
                 LastNetValue = netCurrent;
 
