@@ -329,7 +329,7 @@ namespace NinjaTrader.Gui.NinjaScript.EvtaZo
                 netList.Add(distLowList[k] - distHighList[k]);
             }
 
-            return CalculateEMA(netList, 3);
+            return CalculateEMA(netList, NetAvgLength);
         }
 
         private double CalculateEMA(List<double> series, int period)
