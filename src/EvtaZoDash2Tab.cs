@@ -1147,9 +1147,9 @@ namespace NinjaTrader.Gui.NinjaScript.EvtaZo
             {
                 string xaml = FetchXAML();
                 Window window = (Window)System.Windows.Markup.XamlReader.Load(new System.IO.MemoryStream(System.Text.Encoding.UTF8.GetBytes(xaml)));
-                DependencyObject canvas = window?.Content as DependencyObject;
+                DependencyObject content = window?.Content as DependencyObject;
 
-                accountSelector = LogicalTreeHelper.FindLogicalNode(canvas, "accountSelector") as ComboBox;
+                accountSelector = LogicalTreeHelper.FindLogicalNode(content, "accountSelector") as ComboBox;
                 activeAccountCollection = new ObservableCollection<StrategyAccount>();
                 if (accountSelector != null)
                 {
@@ -1168,7 +1168,7 @@ namespace NinjaTrader.Gui.NinjaScript.EvtaZo
                     }
                 }
 
-                instrumentSelector = LogicalTreeHelper.FindLogicalNode(canvas, "instrumentSelector") as InstrumentSelector;
+                instrumentSelector = LogicalTreeHelper.FindLogicalNode(content, "instrumentSelector") as InstrumentSelector;
                 if (instrumentSelector != null) instrumentSelector.InstrumentChanged += OnInstrumentChanged;
                 textBoxQty = LogicalTreeHelper.FindLogicalNode(window, "TextBoxQty") as TextBox;
                 textBoxTarget = LogicalTreeHelper.FindLogicalNode(window, "TextBoxTarget") as TextBox;
@@ -1220,7 +1220,7 @@ namespace NinjaTrader.Gui.NinjaScript.EvtaZo
                 buttonFlattenAll = SetupButton(window, "FlattenAll");
                 buttonMatchAccount = SetupButton(window, "MatchAccount");
                 buttonSetTarget = SetupButton(window, "SetTarget"); buttonSetLimit = SetupButton(window, "SetLimit");
-                return canvas;
+                return content;
             }
             catch (Exception ex) { Print("✗ XAML Load Error: " + ex.Message); return null; }
         }
