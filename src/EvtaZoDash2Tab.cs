@@ -887,7 +887,7 @@ namespace NinjaTrader.Gui.NinjaScript.EvtaZo
                     catch (Exception ex) { Print($"[PnL] Position display error: {ex.Message}"); }
                 }
             }
-            catch (Exception ex) { Print($"✗ PnL Display Error: " + ex.Message); }
+            catch (Exception ex) { Print("✗ PnL Display Error: " + ex.Message); }
         }
 
         /// <summary>
@@ -1035,7 +1035,7 @@ namespace NinjaTrader.Gui.NinjaScript.EvtaZo
                 
                 lastLeadAccount.Submit(new[] { order });
                 
-                Print($"[ORDER] Submitted successfully [PENDING FILL]");
+                Print("[ORDER] Submitted successfully [PENDING FILL]");
                 // OrderPending will be reset by PositionUpdate or ExecutionUpdate
             }
             catch (Exception ex) 
