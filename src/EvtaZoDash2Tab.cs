@@ -1296,7 +1296,7 @@ namespace NinjaTrader.Gui.NinjaScript.EvtaZo
         private void UpdateTabName()
         {
             // With the box checked the account name is left out of the tab title.
-            string accountPart = (checkBoxHideAccount == null || !checkBoxHideAccount.IsChecked == true) ? (selectLeadAccount?.Name ?? "") : "";
+            string accountPart = (checkBoxHideAccount == null || checkBoxHideAccount.IsChecked == false) ? (selectLeadAccount?.Name ?? "") : "";
             string instrumentPart = Instrument?.FullName ?? "";
             TabName = string.IsNullOrEmpty(accountPart) ? instrumentPart : $"{accountPart} {instrumentPart}";
         }
