@@ -298,11 +298,8 @@ namespace NinjaTrader.Gui.NinjaScript.EvtaZo
                             {
                                 lastLeadAccount.CancelAllOrders(Instrument);
                                 lastLeadAccount.Flatten(new Instrument[] { Instrument });
-                                lock (Locker)
-                                {
-                                    DashboardOwnQty = 0;
-                                    MyOrderIds.Clear(); MyOrders.Clear();
-                                }
+                                DashboardOwnQty = 0;
+                                MyOrderIds.Clear(); MyOrders.Clear();
                                 Print("  ✓ FLATTEN EXECUTED");
                             }
                         }
@@ -903,7 +900,7 @@ namespace NinjaTrader.Gui.NinjaScript.EvtaZo
                 // Cleared so the pending lock cannot hold back syncing of a later run.
                 OrderPending = false;
 
-                lock (Locker) { DashboardOwnQty = 0; MyOrderIds.Clear(); MyOrders.Clear(); }
+                DashboardOwnQty = 0; MyOrderIds.Clear(); MyOrders.Clear();
 
                 PnLFrozen = true;
                 
