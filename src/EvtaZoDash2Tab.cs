@@ -379,9 +379,9 @@ namespace NinjaTrader.Gui.NinjaScript.EvtaZo
                             }
                             catch (Exception ex) { Print("  ⚠ PnL Snapshot warning: " + ex.Message); }
 
-                            // Baseline is the account's realized figure plus floating PnL on all
-                            // open positions of the account, as the total that target and limit use.
-                            StartingPnL = lastLeadAccount.Get(AccountItem.RealizedProfitLoss, Currency.UsDollar) + floatingPnL;
+                            // Baseline is the session realized figure plus floating PnL on all
+                            // open positions of the account.
+                            StartingPnL = SessionRealizedPnL + floatingPnL;
                             EnginesEverStarted = true;
                             PnLFrozen = false;
                             Print($"  PnL SNAPSHOT: {StartingPnL:C} (Target/Limit count from here)");
@@ -764,17 +764,18 @@ namespace NinjaTrader.Gui.NinjaScript.EvtaZo
                 }
                 catch (Exception ex) { Print($"[PnL] Realized calculation error: {ex.Message}"); }
                 
-                // SessionRealizedPnL comes from the replay; target and limit instead use the
-                // account's own realized figure plus unrealized on all positions.
+                // SessionRealizedPnL comes from the replay; target and limit measure it plus
+                // unrealized on all positions from the snapshot, as the baseline was taken. The
+                // total shown uses the account's own realized figure instead.
                 SessionRealizedPnL = realized;
                 double totalPnL = lastLeadAccount.Get(AccountItem.RealizedProfitLoss, Currency.UsDollar) + unrealizedTotal;
                 
                 // Target/Limit: uzamknutý, už se netestují
                 if (!TargetHit && !LimitHit && Engines.Count > 0 && EnginesEverStarted)
                 {
-                    double runPnL = totalPnL - StartingPnL;
-                    // Zero disables the target; the comparison uses the total measured from
-                    // StartingPnL.
+                    double runPnL = SessionRealizedPnL + unrealizedTotal - StartingPnL;
+                    // Zero disables the target; the comparison uses the session total measured
+                    // from StartingPnL.
                     if (ActiveTargetValue != 0 && runPnL >= ActiveTargetValue)
                     {
                         TargetHit = true;
@@ -785,7 +786,7 @@ namespace NinjaTrader.Gui.NinjaScript.EvtaZo
                     }
                     
                     // Zero disables the limit; limits are expected as negative values, so a hit
-                    // means the total measured from StartingPnL fell to or below it.
+                    // means the session total measured from StartingPnL fell to or below it.
                     if (ActiveLimitValue != 0 && runPnL <= ActiveLimitValue)
                     {
                         LimitHit = true;
